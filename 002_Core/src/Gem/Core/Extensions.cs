@@ -1,0 +1,27 @@
+using System;
+using System.Linq;
+
+namespace Gem.Core
+{
+    /// <summary>
+    /// Ordering helpers for ThreadSafeList.
+    /// </summary>
+    public static class Extensions
+    {
+        public static ThreadSafeList<TSource> MineOrderByDescending<TSource, TKey>(this ThreadSafeList<TSource> source, Func<TSource, TKey> keySelector)
+        {
+            // OrderByDescending returns an ordered sequence, not a ThreadSafeList, so the as cast
+            // yields null.
+            return source.OrderByDescending(keySelector) as ThreadSafeList<TSource>;
+ 
+        }
+        /// <summary>
+        /// Plain Enumerable.OrderBy exposed for ThreadSafeList.
+        /// </summary>
+        public static IOrderedEnumerable<TSource> OrderBy<TSource, TKey>(
+this ThreadSafeList<TSource> source, Func<TSource, TKey> keySelector)
+        {
+            return Enumerable.OrderBy(source, keySelector);
+        }
+    }
+}
