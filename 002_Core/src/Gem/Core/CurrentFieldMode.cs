@@ -1,0 +1,29 @@
+namespace GEM.Core
+{
+  /// <summary>
+  /// What an encoder field is doing now, as worked out from the annunciators.
+  /// </summary>
+  public enum CurrentFieldMode
+  {
+    None,
+    Bypass,
+    Reencode,
+    ReEnc = Reencode,
+    ReEncode = Reencode,
+    Null,
+    Ready,
+    Insert,
+    Newswire2,
+    NwSw2 = Newswire2,
+    Newswire3,
+    NwSw3 = Newswire3,
+    Bridge,
+    Test,
+    /// <summary>
+    /// Bypassed by the GPI bypass input (annunciator byte 10).
+    /// </summary>
+    GpiBypass,
+    GPIBypass = GpiBypass,
+    RemoteBypass = GpiBypass
+  }
+}

@@ -1,0 +1,52 @@
+using GEM.Core;
+using Simulation;
+using Xunit;
+
+// The simulated units and the device managers that watch them are shared by the whole process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GEM.Tests
+{
+  /// <summary>
+  /// A simulated unit of its own, attached for one test and found by a device manager.
+  /// </summary>
+  internal sealed class Bench : IDisposable
+  {
+    private Bench(DeviceManager manager)
+    {
+      SerialNumber = Random.Shared.NextInt64(1, 1L << 48).ToString("X12");
+      Manager = manager;
+      Unit = SimulatedUnit.Attach(SerialNumber);
+    }
+
+    public string SerialNumber { get; }
+
+    public SimulatedUnit Unit { get; }
+
+    public DeviceManager Manager { get; }
+
+    public Device Device => Manager.GetDeviceBySerialNumber(SerialNumber);
+
+    /// <summary>
+    /// Attaches a unit and waits until its device runs its app.
+    /// </summary>
+    public static async Task<Bench> ConnectAsync(DeviceManager manager = null)
+    {
+      var bench = new Bench(manager ?? new DeviceManager());
+      await Until(() => bench.Device.Mode == DeviceMode.App);
+      return bench;
+    }
+
+    public static async Task Until(Func<bool> condition, int milliseconds = 5000)
+    {
+      var deadline = DateTime.UtcNow.AddMilliseconds(milliseconds);
+      while (!condition())
+      {
+        Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the condition");
+        await Task.Delay(20);
+      }
+    }
+
+    public void Dispose() => Unit.Detach();
+  }
+}

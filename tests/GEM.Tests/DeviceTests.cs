@@ -1,0 +1,136 @@
+using GEM.Core;
+using Xunit;
+
+namespace GEM.Tests
+{
+  /// <summary>
+  /// Device, on the management port of a simulated unit that the device manager hands it.
+  /// </summary>
+  public class DeviceTests
+  {
+    [Fact]
+    public async Task ConnectingReachesAppAndReadsTheVersions()
+    {
+      using var bench = await Bench.ConnectAsync();
+
+      await Bench.Until(() => bench.Device.FpgaVersion != null);
+      Assert.Equal(DeviceMode.App, bench.Device.Mode);
+      Assert.Equal("2.4.1", bench.Device.AppVersion);
+      Assert.Equal("1.3.0", bench.Device.BootloaderVersion);
+      Assert.Equal("5.2", bench.Device.FpgaVersion);
+    }
+
+    [Fact]
+    public async Task Encoder1SettingReachesTheUnitAndComesBack()
+    {
+      using var bench = await Bench.ConnectAsync();
+      var notified = new TaskCompletionSource();
+      bench.Device.DefaultsChanged += (sender, args) =>
+      {
+        if (bench.Unit.Defaults[8] == (byte)IncomingCaption.Yield)
+        {
+          notified.TrySetResult();
+        }
+      };
+
+      bench.Device.E1InCaption = IncomingCaption.Yield;
+
+      await notified.Task.WaitAsync(TimeSpan.FromSeconds(5));
+      Assert.Equal(IncomingCaption.Yield, bench.Device.E1InCaption);
+    }
+
+    [Fact]
+    public async Task Encoder2SettingShowsOnlyOnceTheUnitNotifiesIt()
+    {
+      using var bench = await Bench.ConnectAsync();
+
+      bench.Device.E2S1Channel = TranscoderChannel.CC2;
+
+      await Bench.Until(() => bench.Device.E2S1Channel == TranscoderChannel.CC2);
+      Assert.Equal((byte)TranscoderChannel.CC2, bench.Unit.Defaults[68]);
+    }
+
+    [Theory]
+    [InlineData(true, 8)]
+    [InlineData(false, 72)]
+    public async Task UserAndFactoryDefaultsAreSavedAndLoadedForOneEncoder(bool enc1, int offset)
+    {
+      using var bench = await Bench.ConnectAsync();
+      var device = bench.Device;
+      void SetInCaption(IncomingCaption value)
+      {
+        if (enc1) device.E1InCaption = value; else device.E2InCaption = value;
+      }
+      IncomingCaption InCaption() => enc1 ? device.E1InCaption : device.E2InCaption;
+      using var cts = new CancellationTokenSource(5000);
+
+      SetInCaption(IncomingCaption.Strip);
+      await Bench.Until(() => InCaption() == IncomingCaption.Strip && bench.Unit.Defaults[offset] == 2);
+      await device.SaveUserDefaultsAsync(cts.Token, enc1);
+      SetInCaption(IncomingCaption.Yield);
+      await Bench.Until(() => bench.Unit.Defaults[offset] == 1);
+
+      await device.LoadUserDefaultsAsync(cts.Token, enc1);
+      Assert.Equal(IncomingCaption.Strip, InCaption());
+
+      await device.LoadFactoryDefaultsAsync(cts.Token, enc1);
+      Assert.Equal(IncomingCaption.Pass, InCaption());
+      // The other encoder keeps its settings.
+      Assert.Equal(EncoderUART.USB2, enc1 ? device.E2Port2 : device.E1Port2);
+    }
+
+    [Fact]
+    public async Task CaptionTestSwitchSetsAndClearsTheUnitsTestBit()
+    {
+      using var bench = await Bench.ConnectAsync();
+      using var cts = new CancellationTokenSource(5000);
+
+      await bench.Device.SetCaption1TestEnabledAsync(true, cts.Token);
+      await Bench.Until(() => bench.Device.E1Test);
+      Assert.Equal(1 << 3, bench.Unit.Annunciators[2] & (1 << 3));
+      Assert.Equal(CurrentFieldMode.Test, bench.Device.CurrentE1F1Mode);
+      Assert.False(bench.Device.E2Test);
+
+      await bench.Device.SetCaption2TestEnabledAsync(true, cts.Token);
+      await bench.Device.SetCaption1TestEnabledAsync(false, cts.Token);
+      await Bench.Until(() => !bench.Device.E1Test && bench.Device.E2Test);
+      Assert.Equal(0, bench.Unit.Annunciators[2] & (1 << 3));
+    }
+
+    [Fact]
+    public async Task NetworkPortsNeverCollide()
+    {
+      using var bench = await Bench.ConnectAsync();
+      var device = bench.Device;
+
+      device.NetP2 = 6000;
+      device.NetP1 = 6000;
+      Assert.Equal((6000, 6001), (device.NetP1, device.NetP2));
+
+      device.NetP1 = 0xFFFF;
+      device.NetP2 = 0xFFFF;
+      Assert.Equal((0, 0xFFFF), (device.NetP1, device.NetP2));
+
+      await Bench.Until(() => bench.Unit.Networking[15] == 0 && bench.Unit.Networking[17] == 0xFF);
+    }
+
+    [Fact]
+    public async Task UnknownNotifyAndTooShortPacketsAreIgnored()
+    {
+      using var bench = await Bench.ConnectAsync();
+      var device = bench.Device;
+      var before = device.E1Port2;
+
+      bench.Unit.Send(new byte[] { (byte)PacketType.Notify, 0x99, 0x00, 5, 5 });
+      bench.Unit.Send(new byte[] { (byte)PacketType.Notify, 0x00 });
+      bench.Unit.Send(new byte[] { (byte)PacketType.Notify, (byte)DataId.Annunciators, 0, 0xFF });
+
+      // The link still works, and nothing changed.
+      device.E1S1Language = TranscoderLanguage.French;
+      await Bench.Until(() => bench.Unit.Defaults[5] == (byte)TranscoderLanguage.French);
+      Assert.Equal(before, device.E1Port2);
+      Assert.True(device.USB1);
+      Assert.Equal(DeviceMode.App, device.Mode);
+    }
+  }
+}
