@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using GEM.Core;
 using Simulation;
 using Xunit;
@@ -45,6 +46,21 @@ namespace GEM.Tests
         Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the condition");
         await Task.Delay(20);
       }
+    }
+
+    /// <summary>
+    /// A zip holding the app and FPGA images.
+    /// </summary>
+    public static MemoryStream UpdatePackage(byte[] app, byte[] fpga)
+    {
+      var package = new MemoryStream();
+      using (var zip = new ZipArchive(package, ZipArchiveMode.Create, true))
+      {
+        using (var entry = zip.CreateEntry("app.bin").Open()) entry.Write(app);
+        using (var entry = zip.CreateEntry("fpga.bin").Open()) entry.Write(fpga);
+      }
+      package.Position = 0;
+      return package;
     }
 
     public void Dispose() => Unit.Detach();
