@@ -29,12 +29,13 @@ namespace GEM.Tests
     public Device Device => Manager.GetDeviceBySerialNumber(SerialNumber);
 
     /// <summary>
-    /// Attaches a unit and waits until its device runs its app.
+    /// Attaches a unit and waits until its device runs its app and has read the unit's
+    /// networking (MAC) and defaults (connection 3 is Serial 1).
     /// </summary>
     public static async Task<Bench> ConnectAsync(DeviceManager manager = null)
     {
       var bench = new Bench(manager ?? new DeviceManager());
-      await Until(() => bench.Device.Mode == DeviceMode.App);
+      await Until(() => bench.Device.Mode == DeviceMode.App && bench.Device.MAC1 != 0 && bench.Device.E1Port3 == EncoderUART.Serial1);
       return bench;
     }
 

@@ -103,15 +103,18 @@ namespace GEM.Tests
       using var bench = await Bench.ConnectAsync();
       var device = bench.Device;
 
-      device.NetP2 = 6000;
-      device.NetP1 = 6000;
-      Assert.Equal((6000, 6001), (device.NetP1, device.NetP2));
+      // Each write waits for the unit, so that no late notify of an earlier one undoes it.
+      async Task Write(Action write, int netP1, int netP2)
+      {
+        write();
+        Assert.Equal((netP1, netP2), (device.NetP1, device.NetP2));
+        await Bench.Until(() => BitConverter.ToUInt16(bench.Unit.Networking, 15) == netP1 && BitConverter.ToUInt16(bench.Unit.Networking, 17) == netP2);
+      }
 
-      device.NetP1 = 0xFFFF;
-      device.NetP2 = 0xFFFF;
-      Assert.Equal((0, 0xFFFF), (device.NetP1, device.NetP2));
-
-      await Bench.Until(() => bench.Unit.Networking[15] == 0 && bench.Unit.Networking[17] == 0xFF);
+      await Write(() => device.NetP2 = 6000, 5000, 6000);
+      await Write(() => device.NetP1 = 6000, 6000, 6001);
+      await Write(() => device.NetP1 = 0xFFFF, 0xFFFF, 6001);
+      await Write(() => device.NetP2 = 0xFFFF, 0, 0xFFFF);
     }
 
     [Fact]
