@@ -196,19 +196,19 @@ public class Decoder2Options : ComponentBase, IDisposable {
 
         switch(UART) {
 
-            case (byte)Core.UART.USB1:
+            case (byte)Core.EncoderUART.USB1:
                 s = "USB 1";
                 break;
-            case (byte)Core.UART.USB2:
+            case (byte)Core.EncoderUART.USB2:
                 s = "USB 2";
                 break;
-            case (byte)Core.UART.Serial1:
+            case (byte)Core.EncoderUART.Serial1:
                 s = "Serial 1";
                 break;
-            case (byte)Core.UART.Serial2:
+            case (byte)Core.EncoderUART.Serial2:
                 s = "Serial 2";
                 break;
-            case (byte)Core.UART.Ethernet1:
+            case (byte)Core.EncoderUART.Ethernet1:
                 s = "Ethernet 1";
                 break;
             // Anything that is not one of the five listed UARTs is shown as "Ethernet 2".

@@ -178,8 +178,8 @@ namespace GEM.App.Pages
                     item.AddAttribute(1, "class", "d-inline-flex");
                     item.OpenComponent<MudSwitch<bool>>(2);
                     item.AddAttribute(3, "Color", Color.Info);
-                    item.AddAttribute(4, "Checked", CaptionTestSwitch);
-                    item.AddAttribute(5, "CheckedChanged", EventCallback.Factory.Create<bool>(this, value => CaptionTestSwitch = value));
+                    item.AddAttribute(4, "Value", CaptionTestSwitch);
+                    item.AddAttribute(5, "ValueChanged", EventCallback.Factory.Create<bool>(this, value => CaptionTestSwitch = value));
                     item.AddAttribute(6, "ChildContent", (RenderFragment)(label => label.AddContent(0, CaptionTestSwitch ? "ON" : "OFF")));
                     item.CloseComponent();
                     item.CloseElement();

@@ -251,20 +251,20 @@ namespace GEM.App.Shared
 
                 bool notInApp = this.NotInApp;
                 AddNavLink(builder, 10, Icons.Material.Outlined.Info, idStr, "Information", notInApp);
-                AddNavLink(builder, 11, Icons.Filled.LiveTv, idStr + "/encoder1", "1. Encoder 1 Options", notInApp);
-                AddNavLink(builder, 12, Icons.Filled.LiveTv, idStr + "/encoder2", "2. Encoder 2 Options", notInApp);
-                AddNavLink(builder, 13, Icons.Outlined.ClosedCaption, idStr + "/caption1", "3. Caption 1 Options", notInApp);
-                AddNavLink(builder, 14, Icons.Outlined.ClosedCaption, idStr + "/caption2", "4. Caption 2 Options", notInApp);
-                AddNavLink(builder, 15, Icons.Filled.Monitor, idStr + "/decoder1", "5. Decoder 1 Options", notInApp);
-                AddNavLink(builder, 16, Icons.Filled.Monitor, idStr + "/decoder2", "6. Decoder 2 Options", notInApp);
-                AddNavLink(builder, 17, Icons.Filled.MiscellaneousServices, idStr + "/gpi", "7. GPI Options", notInApp);
+                AddNavLink(builder, 11, Icons.Material.Filled.LiveTv, idStr + "/encoder1", "1. Encoder 1 Options", notInApp);
+                AddNavLink(builder, 12, Icons.Material.Filled.LiveTv, idStr + "/encoder2", "2. Encoder 2 Options", notInApp);
+                AddNavLink(builder, 13, Icons.Material.Outlined.ClosedCaption, idStr + "/caption1", "3. Caption 1 Options", notInApp);
+                AddNavLink(builder, 14, Icons.Material.Outlined.ClosedCaption, idStr + "/caption2", "4. Caption 2 Options", notInApp);
+                AddNavLink(builder, 15, Icons.Material.Filled.Monitor, idStr + "/decoder1", "5. Decoder 1 Options", notInApp);
+                AddNavLink(builder, 16, Icons.Material.Filled.Monitor, idStr + "/decoder2", "6. Decoder 2 Options", notInApp);
+                AddNavLink(builder, 17, Icons.Material.Filled.MiscellaneousServices, idStr + "/gpi", "7. GPI Options", notInApp);
                 AddNavLink(builder, 18, Icons.Material.Filled.Cable, idStr + "/ports", "8. Port Options", notInApp);
-                AddNavLink(builder, 19, Icons.Filled.NetworkCheck, idStr + "/network", "9. Network Options", notInApp);
+                AddNavLink(builder, 19, Icons.Material.Filled.NetworkCheck, idStr + "/network", "9. Network Options", notInApp);
                 AddNavLink(builder, 20, AudioIcon, idStr + "/audio", "A. Audio Options", notInApp);
                 // Manual and Maintenance stay enabled in every mode, so they remain usable during
                 // boot or a firmware update.
-                AddNavLink(builder, 21, Icons.Filled.HelpOutline, idStr + "/manual", "Manual", false);
-                AddNavLink(builder, 22, Icons.Filled.Build, idStr + "/maintenance", "Maintenance", false);
+                AddNavLink(builder, 21, Icons.Material.Filled.HelpOutline, idStr + "/manual", "Manual", false);
+                AddNavLink(builder, 22, Icons.Material.Filled.Build, idStr + "/maintenance", "Maintenance", false);
             }
 
             builder.OpenComponent<MudDivider>(23);
@@ -424,7 +424,7 @@ namespace GEM.App.Shared
         /// </summary>
         MudTheme theme = new MudTheme()
         {
-            Palette = new Palette()
+            PaletteLight = new PaletteLight()
             {
                 DrawerBackground = "#3a0647",
                 DrawerText = Colors.Shades.White,
