@@ -160,6 +160,8 @@ namespace GEM.App.Shared
             builder.AddAttribute(1, "DefaultScrollbar", true);
             builder.AddAttribute(2, "Theme", this.theme);
             builder.CloseComponent();
+            builder.OpenComponent<MudPopoverProvider>(3);
+            builder.CloseComponent();
             builder.OpenComponent<MudDialogProvider>(4);
             builder.CloseComponent();
             builder.OpenComponent<MudSnackbarProvider>(6);
