@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Runtime.CompilerServices;
 using GEM.Core;
 using Simulation;
 using Xunit;
@@ -13,6 +14,13 @@ namespace GEM.Tests
   /// </summary>
   internal sealed class Bench : IDisposable
   {
+    /// <summary>
+    /// Keeps the app's unit names and logs of the test run out of the user's settings folder.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void UseTestSettingsDirectory() =>
+      Environment.SetEnvironmentVariable("GEM_SETTINGS_DIRECTORY", Path.Combine(Path.GetTempPath(), "gem-tests-settings"));
+
     private Bench(DeviceManager manager)
     {
       SerialNumber = Random.Shared.NextInt64(1, 1L << 48).ToString("X12");
