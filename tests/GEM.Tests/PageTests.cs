@@ -184,6 +184,45 @@ namespace GEM.Tests
     }
 
     [Fact]
+    public async Task NetworkEditReachesTheUnitAndAcquireLoadsTheSavedBlock()
+    {
+      var page = RenderPage<NetworkOptions>();
+
+      var ip4 = page.FindComponents<MudNumericField<int>>()[3];
+      await page.InvokeAsync(() => ip4.Instance.ValueChanged.InvokeAsync(77));
+      await Bench.Until(() => bench.Unit.Networking[9] == 77);
+
+      page.FindAll("button").Single(button => button.TextContent.Contains("Acquire")).Click();
+
+      page.WaitForAssertion(() => Assert.Contains("Acquired", page.Markup), TimeSpan.FromSeconds(2));
+      Assert.Equal(10, Device.UnitIP4);
+      Assert.Contains("02:00:", page.Markup);
+    }
+
+    [Fact]
+    public async Task MaintenanceUpdatesTheFirmwareAndResetsTheFpga()
+    {
+      var page = RenderPage<Maintenance>();
+      var app = new byte[3000];
+      var fpga = new byte[1500];
+      Random.Shared.NextBytes(app);
+      Random.Shared.NextBytes(fpga);
+
+      // The upload returns once the page has run the whole update, so it runs beside the checks.
+      var input = page.FindComponent<Microsoft.AspNetCore.Components.Forms.InputFile>();
+      var upload = Task.Run(() => input.UploadFiles(InputFileContent.CreateFromBinary(Bench.UpdatePackage(app, fpga).ToArray(), "update.zip")));
+
+      page.WaitForAssertion(() => Assert.Contains("Updated", page.Markup), TimeSpan.FromSeconds(10));
+      Assert.Equal(DeviceMode.App, Device.Mode);
+      Assert.Equal(app, File.ReadAllBytes(Path.Combine(bench.Unit.ImageFolder, "app.bin")));
+      Assert.Equal(fpga, File.ReadAllBytes(Path.Combine(bench.Unit.ImageFolder, "fpga.bin")));
+
+      await upload;
+      page.FindAll("button").Single(button => button.TextContent.Contains("Reset FPGA")).Click();
+      page.WaitForAssertion(() => Assert.Contains("Reset FPGA done", page.Markup), TimeSpan.FromSeconds(2));
+    }
+
+    [Fact]
     public void OverlayCoversAPageWhileItsUnitIsAway()
     {
       var page = RenderPage<Encoder1Options>();
