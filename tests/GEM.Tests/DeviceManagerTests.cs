@@ -78,7 +78,7 @@ namespace GEM.Tests
       await bench.Device.DownloadUpdatePackageAsync(package, cts.Token);
 
       Assert.Equal(DeviceMode.App, bench.Device.Mode);
-      Assert.Equal(1.0, bench.Device.UpdateProgress.OverallProgress);
+      Assert.Equal((5000u, 2100u), (bench.Device.UpdateProgress.AppLength, bench.Device.UpdateProgress.FpgaLength));
       Assert.Equal(app, File.ReadAllBytes(Path.Combine(bench.Unit.ImageFolder, "app.bin")));
       Assert.Equal(fpga, File.ReadAllBytes(Path.Combine(bench.Unit.ImageFolder, "fpga.bin")));
       Assert.True(modes.IndexOf(DeviceMode.UpdatingApp) < modes.IndexOf(DeviceMode.UpdatingFpga));

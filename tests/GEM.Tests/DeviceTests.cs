@@ -64,11 +64,18 @@ namespace GEM.Tests
       IncomingCaption InCaption() => enc1 ? device.E1InCaption : device.E2InCaption;
       using var cts = new CancellationTokenSource(5000);
 
-      SetInCaption(IncomingCaption.Strip);
-      await Bench.Until(() => InCaption() == IncomingCaption.Strip && bench.Unit.Defaults[offset] == 2);
+      // The load and save commands finish on the next Defaults notify, so each write first waits
+      // for the notify that answers it.
+      async Task Write(IncomingCaption value)
+      {
+        SetInCaption(value);
+        await Bench.Until(() => InCaption() == value && bench.Unit.Defaults[offset] == (byte)value);
+        await Task.Delay(200);
+      }
+
+      await Write(IncomingCaption.Strip);
       await device.SaveUserDefaultsAsync(cts.Token, enc1);
-      SetInCaption(IncomingCaption.Yield);
-      await Bench.Until(() => bench.Unit.Defaults[offset] == 1);
+      await Write(IncomingCaption.Yield);
 
       await device.LoadUserDefaultsAsync(cts.Token, enc1);
       Assert.Equal(IncomingCaption.Strip, InCaption());
@@ -77,6 +84,67 @@ namespace GEM.Tests
       Assert.Equal(IncomingCaption.Pass, InCaption());
       // The other encoder keeps its settings.
       Assert.Equal(EncoderUART.USB2, enc1 ? device.E2Port2 : device.E1Port2);
+    }
+
+    [Fact]
+    public async Task FieldPortAndModeAreWrittenTogether()
+    {
+      using var bench = await Bench.ConnectAsync();
+      var device = bench.Device;
+      async Task Settle(int offset, EncoderPort port, EncoderMode mode) =>
+        await Bench.Until(() => bench.Unit.Defaults[offset] == (byte)port && bench.Unit.Defaults[offset + 1] == (byte)mode);
+
+      // A mode that sends picks a free connection: the first, or the second when field 2 has it.
+      device.E1F2Port = EncoderPort.Port1;
+      await Settle(2, EncoderPort.Port1, EncoderMode.Ready);
+      device.E1F1Mode = EncoderMode.Insert;
+      await Settle(0, EncoderPort.Port2, EncoderMode.Insert);
+      await Bench.Until(() => device.CurrentE1F1Mode == CurrentFieldMode.Insert);
+
+      // Without a connection the mode falls back to passthrough, as the unit then reports.
+      device.E1F1Port = EncoderPort.None;
+      await Settle(0, EncoderPort.None, EncoderMode.Passthrough);
+      await Bench.Until(() => device.CurrentE1F1Mode == CurrentFieldMode.None);
+
+      // Encoder 2 follows the same rule through the unit.
+      device.E2F1Mode = EncoderMode.Ready;
+      await Settle(64, EncoderPort.Port1, EncoderMode.Ready);
+    }
+
+    [Fact]
+    public async Task VChipFlagsFollowTheAdvisoryAndRating()
+    {
+      using var bench = await Bench.ConnectAsync();
+      var device = bench.Device;
+      // Each write waits for the unit, so that no late notify of an earlier one undoes it.
+      async Task Write(Action write, VChipAdvisory advisory, int rating, VChipFlag flags)
+      {
+        write();
+        Assert.Equal((advisory, rating, flags), (device.E1VChipAdvisory, device.E1VChipRating, device.E1VChipFlag));
+        await Bench.Until(() => bench.Unit.Defaults.Skip(12).Take(3).SequenceEqual(new[] { (byte)advisory, (byte)rating, (byte)flags }));
+      }
+
+      await Write(() => device.E1VChipAdvisory = VChipAdvisory.Ustv, VChipAdvisory.Ustv, 0, 0);
+      await Write(() => device.E1VChipRating = 4, VChipAdvisory.Ustv, 4, 0);
+      await Write(() => device.E1VChipFlag = VChipFlag.V | VChipFlag.S | VChipFlag.D, VChipAdvisory.Ustv, 4, VChipFlag.V | VChipFlag.S | VChipFlag.D);
+      Assert.Equal("TV-PG", device.E1VChipRatingNames[device.E1VChipRating]);
+
+      // TV-Y7 allows violence only; the other flags go.
+      await Write(() => device.E1VChipRating = 2, VChipAdvisory.Ustv, 2, VChipFlag.V);
+
+      // Another advisory starts again at rating 0, which allows no flags.
+      await Write(() => device.E1VChipAdvisory = VChipAdvisory.Mpa, VChipAdvisory.Mpa, 0, 0);
+    }
+
+    [Fact]
+    public async Task TimerAndTsidAreStoredAsTheUnitKeepsThem()
+    {
+      using var bench = await Bench.ConnectAsync();
+
+      bench.Device.E1ActTimer = 16;
+      bench.Device.E1Tsid = 0x1234;
+
+      await Bench.Until(() => bench.Unit.Defaults[9] == 15 && bench.Unit.Defaults[16] == 0x34 && bench.Unit.Defaults[17] == 0x12);
     }
 
     [Fact]

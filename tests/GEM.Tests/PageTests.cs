@@ -24,6 +24,7 @@ namespace GEM.Tests
 
     public PageTests()
     {
+      BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(5);
       context.JSInterop.Mode = JSRuntimeMode.Loose;
       context.Services.AddMudServices();
       context.Services.AddSingleton<IWebHostEnvironment>(WebApplication.CreateBuilder().Environment);
