@@ -60,7 +60,8 @@ namespace GEM.App
         app.MapBlazorHub();
         app.MapFallbackToPage("/_Host");
 
-        Log.Information("Watching {Count} units", DeviceManager.Count());
+        // Starts watching the serial ports for units.
+        _ = DeviceManager;
         app.Run();
       }
       catch (Exception ex)

@@ -72,9 +72,12 @@ namespace Simulation
       factory.CopyTo(defaults, 0);
       factory.CopyTo(defaults, ENCODER_LENGTH);
       userDefaults = (byte[])defaults.Clone();
+      // A locally administered MAC made of the serial number; 192.0.2.10/24 via 192.0.2.1
+      // (a documentation range), ports 5000 and 5001, DHCP on.
+      var serial = Convert.FromHexString(SerialNumber);
       networking = new byte[]
       {
-        0x02, 0x00, (byte)(SerialNumber.GetHashCode() >> 24), (byte)(SerialNumber.GetHashCode() >> 16), (byte)(SerialNumber.GetHashCode() >> 8), (byte)SerialNumber.GetHashCode(),
+        0x02, serial[1], serial[2], serial[3], serial[4], serial[5],
         192, 0, 2, 10, 24, 192, 0, 2, 1, 0x88, 0x13, 0x89, 0x13, 1
       };
       savedNetworking = (byte[])networking.Clone();
@@ -154,15 +157,6 @@ namespace Simulation
         PortAdded += added;
         PortRemoved += removed;
         return presentPorts.ToArray();
-      }
-    }
-
-    internal static void Unwatch(Action<SimulatedPort> added, Action<SimulatedPort> removed)
-    {
-      lock (sync)
-      {
-        PortAdded -= added;
-        PortRemoved -= removed;
       }
     }
 

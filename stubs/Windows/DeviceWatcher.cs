@@ -56,8 +56,6 @@ namespace Windows.Devices.Enumeration
       }
     }
 
-    public void Stop() => SimulatedUnit.Unwatch(OnPortAdded, OnPortRemoved);
-
     private void OnPortAdded(SimulatedPort port) =>
       Task.Run(() => Added?.Invoke(this, new DeviceInformation(port.Id, port.Name)));
 

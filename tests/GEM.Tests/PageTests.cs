@@ -197,7 +197,7 @@ namespace GEM.Tests
 
       page.WaitForAssertion(() => Assert.Contains("Acquired", page.Markup), TimeSpan.FromSeconds(2));
       Assert.Equal(10, Device.UnitIP4);
-      Assert.Contains("02:00:", page.Markup);
+      Assert.Contains($"02:{bench.SerialNumber[2..4]}:{bench.SerialNumber[4..6]}:", page.Markup);
     }
 
     [Fact]
