@@ -22,7 +22,6 @@ namespace GEM.Core
 
     private readonly SerialDevice serialDevice;
     private readonly Stream output;
-    private readonly SemaphoreSlim writeLock = new SemaphoreSlim(1, 1);
     private readonly SemaphoreSlim requestLock = new SemaphoreSlim(1, 1);
     private readonly Channel<byte[]> replies = Channel.CreateUnbounded<byte[]>();
 
@@ -98,7 +97,7 @@ namespace GEM.Core
       await requestLock.WaitAsync(cancellationToken);
       try
       {
-        await Framing.WriteAsync(output, writeLock, data.Prepend((byte)packetType).ToArray(), cancellationToken);
+        await Framing.WriteAsync(output, data.Prepend((byte)packetType).ToArray(), cancellationToken);
 
         // An answer to an earlier request that gave up waiting is skipped.
         while (true)

@@ -20,24 +20,19 @@ namespace GEM.Core
       return packet;
     }
 
-    public static async Task WriteAsync(Stream stream, SemaphoreSlim writeLock, byte[] packet, CancellationToken cancellationToken)
+    /// <summary>
+    /// Writes one frame; callers that send from several tasks take turns, so that frames never
+    /// interleave.
+    /// </summary>
+    public static async Task WriteAsync(Stream stream, byte[] packet, CancellationToken cancellationToken)
     {
       var frame = new byte[2 + packet.Length];
       frame[0] = (byte)packet.Length;
       frame[1] = (byte)(packet.Length >> 8);
       packet.CopyTo(frame, 2);
 
-      // One frame at a time, so that frames from concurrent senders never interleave.
-      await writeLock.WaitAsync(cancellationToken);
-      try
-      {
-        await stream.WriteAsync(frame, cancellationToken);
-        await stream.FlushAsync(cancellationToken);
-      }
-      finally
-      {
-        writeLock.Release();
-      }
+      await stream.WriteAsync(frame, cancellationToken);
+      await stream.FlushAsync(cancellationToken);
     }
   }
 }

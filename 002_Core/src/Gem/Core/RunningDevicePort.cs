@@ -92,8 +92,19 @@ namespace GEM.Core
 
     private static byte Flag(bool value) => (byte)(value ? 1 : 0);
 
-    private Task SendAsync(CancellationToken cancellationToken, PacketType packetType, params byte[] data) =>
-      Framing.WriteAsync(output, writeLock, data.Prepend((byte)packetType).ToArray(), cancellationToken);
+    private async Task SendAsync(CancellationToken cancellationToken, PacketType packetType, params byte[] data)
+    {
+      // The version poll, the settings writes and the pages send from their own tasks.
+      await writeLock.WaitAsync(cancellationToken);
+      try
+      {
+        await Framing.WriteAsync(output, data.Prepend((byte)packetType).ToArray(), cancellationToken);
+      }
+      finally
+      {
+        writeLock.Release();
+      }
+    }
 
     public void Dispose() => serialDevice.Dispose();
   }
