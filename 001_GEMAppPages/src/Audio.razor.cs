@@ -195,7 +195,7 @@ namespace GEM.App.Pages
             // device ignores default changes.
             if (String.IsNullOrWhiteSpace(this.Id))
             {
-                this.DeviceHasChanged();
+                _ = InvokeAsync(this.DeviceHasChanged);
             }
         }
 

@@ -435,7 +435,7 @@ namespace GEM.App.Pages
             // stays on that device.
             if (string.IsNullOrWhiteSpace(Id))
             {
-                DeviceHasChanged();
+                InvokeAsync(DeviceHasChanged);
             }
         }
 

@@ -409,7 +409,7 @@ namespace GEM.App.Pages
             // serial number ignores this event.
             if (string.IsNullOrWhiteSpace(this.Id))
             {
-                this.DeviceHasChanged();
+                InvokeAsync(this.DeviceHasChanged);
             }
         }
 

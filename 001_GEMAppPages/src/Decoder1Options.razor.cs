@@ -269,7 +269,7 @@ namespace GEM.App.Pages
                 // if there is a DefaultDefault property change, it is because of the addition or removal of a device
 
                 // device changed external to this page
-                DeviceHasChanged();
+                _ = InvokeAsync(DeviceHasChanged);
             }
         }
 

@@ -281,7 +281,7 @@ public class Decoder2Options : ComponentBase, IDisposable {
         // With a serial number in the route the page stays on that device. Only a page without an
         // id follows changes to the default device.
         if(string.IsNullOrWhiteSpace(Id)) {
-            DeviceHasChanged();
+            _ = InvokeAsync(DeviceHasChanged);
         }
     }
 

@@ -344,7 +344,7 @@ namespace GEM.App.Pages
             // Only a page without an Id follows the default device; a page bound to a serial
             // number ignores this event.
             if (string.IsNullOrWhiteSpace(Id))
-                DeviceHasChanged();
+                _ = InvokeAsync(DeviceHasChanged);
         }
 
         private void DeviceHasChanged()

@@ -131,7 +131,7 @@ public partial class Encoder2Options : ComponentBase, IDisposable
         // Only a page with no Id follows the default device; a page with a serial number keeps its
         // device.
         if (string.IsNullOrWhiteSpace(Id))
-            DeviceHasChanged();
+            InvokeAsync(DeviceHasChanged);
     }
 
     private void DeviceHasChanged()

@@ -121,7 +121,7 @@ namespace GEM.App.Pages
             // ignores default-device changes.
             if (String.IsNullOrWhiteSpace(Id))
             {
-                DeviceHasChanged();
+                InvokeAsync(DeviceHasChanged);
             }
         }
 
@@ -144,8 +144,8 @@ namespace GEM.App.Pages
                 // reads Device on every render.
                 Device.PropertyChanged += Device_PropertyChanged;
 
-                // InvokeAsync is used because this path also runs from the DefaultDeviceChanged
-                // event, outside the render context.
+                // The DefaultDeviceChanged event also reaches this path, through InvokeAsync, so it
+                // runs in the render context either way.
                 InvokeAsync(StateHasChanged);
             }
         }

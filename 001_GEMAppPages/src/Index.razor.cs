@@ -49,7 +49,7 @@ namespace GEM.App.Pages
                 0b01 => "HD ",
                 0b10 => "3GB ",
                 0b11 => "3GA ",
-                _ => "Invalid",
+                _ => "Invalid ",
             };
         }
 
@@ -144,7 +144,9 @@ namespace GEM.App.Pages
             // A newly added device may be the one the layout should pick as default, and its
             // property changes must redraw this page.
             if (args.Action == NotifyCollectionChangedAction.Add) {
-                Layout.TryUseDefaultDevice();
+                // The event comes from the device manager's thread; the layout renders only on
+                // the dispatcher.
+                InvokeAsync(Layout.TryUseDefaultDevice);
                 foreach (var device in args.NewItems.Cast<Device>()) {
                     device.PropertyChanged += Device_PropertyChanged;
                 }

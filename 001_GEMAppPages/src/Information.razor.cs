@@ -623,7 +623,7 @@ namespace GEM.App.Pages
             // changes.
             if (!DeviceManager.IsValidSerialNumber(Id))
             {
-                DeviceHasChanged();
+                InvokeAsync(DeviceHasChanged);
             }
         }
 
@@ -650,8 +650,8 @@ namespace GEM.App.Pages
                 // The lookup result is assumed non-null here. If no device is found for the Id,
                 // this dereference throws.
                 Device!.PropertyChanged += Device_PropertyChanged;
-                // InvokeAsync is used because this can run from the device manager's event, off
-                // the renderer's synchronization context.
+                // The device manager's event reaches this through InvokeAsync, so it runs on the
+                // renderer's synchronization context either way.
                 InvokeAsync(StateHasChanged);
             }
         }

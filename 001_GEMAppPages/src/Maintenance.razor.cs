@@ -78,7 +78,7 @@ public partial class Maintenance : ComponentBase, IDisposable
         // Only a page without an Id follows the default device.
         if (string.IsNullOrWhiteSpace(Id))
         {
-            DeviceHasChanged();
+            _ = InvokeAsync(DeviceHasChanged);
         }
     }
 

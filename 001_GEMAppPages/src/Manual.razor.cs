@@ -62,7 +62,7 @@ namespace GEM.App.Pages
             // changes only matter when the Id is not one.
             if (!Core.DeviceManager.IsValidSerialNumber(Id))
             {
-                DeviceHasChanged();
+                InvokeAsync(DeviceHasChanged);
             }
         }
 

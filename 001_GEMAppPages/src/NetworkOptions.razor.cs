@@ -71,7 +71,7 @@ public partial class NetworkOptions : ComponentBase, IDisposable
         // Only a page without an Id follows the default device.
         if (string.IsNullOrWhiteSpace(Id))
         {
-            DeviceHasChanged();
+            _ = InvokeAsync(DeviceHasChanged);
         }
     }
 

@@ -112,7 +112,7 @@ public partial class PortOptions : ComponentBase, IDisposable
         // Only a page without an Id follows the default device.
         if (string.IsNullOrWhiteSpace(Id))
         {
-            DeviceHasChanged();
+            _ = InvokeAsync(DeviceHasChanged);
         }
     }
 
