@@ -109,6 +109,13 @@ namespace GEM.Tests
       // Encoder 2 follows the same rule through the unit.
       device.E2F1Mode = EncoderMode.Ready;
       await Settle(64, EncoderPort.Port1, EncoderMode.Ready);
+
+      // The GPI switch set again to the connection it has leaves field 2 alone.
+      device.E1GPIPort = EncoderPort.Port2;
+      await Settle(41, EncoderPort.Port2, EncoderMode.Ready);
+      device.E1GPIPort = EncoderPort.Port2;
+      Assert.Equal((EncoderPort.Port1, EncoderMode.Ready), (device.E1F2Port, device.E1F2Mode));
+      await Settle(41, EncoderPort.Port2, EncoderMode.Ready);
     }
 
     [Fact]

@@ -758,11 +758,11 @@ namespace GEM.Core
           mode = EncoderMode.Ready;
         }
 
-        // When the GPI port is assigned the value it already has, bytes 2–3 (Field 2 port and
+        // When the GPI port is assigned the value it already has, bytes 41–42 (GPI port and
         // mode) are first rewritten as 3 and 0.
         if (value == E1GPIPort && value != EncoderPort.None)
         {
-          Defaults.Set(2, new byte[] { 3, 0 });
+          Defaults.Set(41, new byte[] { 3, 0 });
         }
 
         Defaults.Set(41, new byte[] { (byte)value, (byte)mode });

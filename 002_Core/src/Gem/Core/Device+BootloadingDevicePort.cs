@@ -15,6 +15,7 @@ namespace GEM.Core
       while (true)
       {
         cancellationToken.ThrowIfCancellationRequested();
+        connectionAttemptCTS.Token.ThrowIfCancellationRequested();
 
         // Each attempt gets 500 ms; the linked source trips on whichever comes first: caller
         // cancellation, the overall budget, or this per-attempt limit.
@@ -32,7 +33,7 @@ namespace GEM.Core
         catch (Exception ex)
         {
           // Cancellation from the caller or from the overall budget is also swallowed here, then
-          // rethrown by ThrowIfCancellationRequested at the top of the loop or by the next send.
+          // rethrown by ThrowIfCancellationRequested at the top of the loop.
           Log.Verbose(ex, "Exception in BootloadingDevicePortWorker's reset loop; ignoring");
         }
       }

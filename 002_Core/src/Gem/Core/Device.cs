@@ -64,7 +64,7 @@ namespace GEM.Core
       {
         var cancellationToken = managementPortCTS.Token;
 
-        while (true)
+        while (!cancellationToken.IsCancellationRequested)
         {
           try
           {
@@ -78,7 +78,8 @@ namespace GEM.Core
           }
           catch (Exception ex)
           {
-            // Every failure, including a detached port, is swallowed so the poll loop keeps going.
+            // Every failure, including a detached port, is swallowed so the poll loop keeps going
+            // until the device is disposed.
             Log.Debug(ex, "Exception in version poll worker");
           }
         }

@@ -10,9 +10,14 @@ namespace Gem.Core
     {
         public static ThreadSafeList<TSource> MineOrderByDescending<TSource, TKey>(this ThreadSafeList<TSource> source, Func<TSource, TKey> keySelector)
         {
-            // OrderByDescending returns an ordered sequence, not a ThreadSafeList, so the as cast
-            // yields null.
-            return source.OrderByDescending(keySelector) as ThreadSafeList<TSource>;
+            // OrderByDescending returns an ordered sequence, not a ThreadSafeList, so its items
+            // are copied into a new list.
+            var ordered = new ThreadSafeList<TSource>();
+            foreach (var item in source.OrderByDescending(keySelector))
+            {
+                ordered.Add(item);
+            }
+            return ordered;
  
         }
         /// <summary>

@@ -88,6 +88,11 @@ namespace Gem.Core
 
                 lock (_queue)
                 {
+                    // CleanQueue may have emptied the queue since WaitOne returned; it has reset
+                    // the event too, so the loop waits again.
+                    if (_queue.Count == 0)
+                        continue;
+
                     task = _queue.Dequeue();
 
                     // Resets only once the queue is empty, so WaitOne falls straight through while

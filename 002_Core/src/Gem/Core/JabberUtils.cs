@@ -93,14 +93,15 @@ namespace Gem.Core
 
 
         /// <summary>
-        /// StreamResumptionFinished is not detached here, so it stays attached after logout while
-        /// the other handlers are removed.
+        /// Detaches every handler that Initialize attached, so a later Initialize attaches each
+        /// once again.
         /// </summary>
         public virtual void Logout()
         {
             StopConnectionPolling();
             this._jabberWrapper.MessageReceived -= MessageReceiveChanged;
             this._jabberWrapper.Authenticated -= AuthentificateChanged;
+            this._jabberWrapper.StreamResumptionFinished -= ResumptionFinished;
             this._jabberWrapper.Disconnected -= DisconnectChanged;
             this._jabberWrapper.Error -= ErrorChanged;
             this._jabberWrapper.PresenceReceived -= PresenceChanged;
@@ -157,19 +158,21 @@ namespace Gem.Core
 
         /// <summary>
         /// Ids of messages this client sent. Group chats echo the sender's own messages back, and
-        /// this list lets MessageReceiveChanged skip them. It only grows and is not locked, yet it
-        /// is written from task continuations.
+        /// this list lets MessageReceiveChanged skip them. It only grows, and it is locked because
+        /// it is written from task continuations.
         /// </summary>
         private List<string> sentIds = new List<string>();
 
         public void AddSentId(string id)
         {
-            sentIds.Add(id);
+            lock (sentIds)
+                sentIds.Add(id);
         }
 
         public bool CheckSentId(string id)
         {
-            return sentIds.Contains(id);
+            lock (sentIds)
+                return sentIds.Contains(id);
         }
 
 
@@ -194,7 +197,7 @@ namespace Gem.Core
                     {
                         _cacheUtils.AddMessage(s.Result, item.Item1,
                         itemMessage);
-                        sentIds.Add(s.Result);
+                        AddSentId(s.Result);
                     });
                     }
                     else
@@ -203,7 +206,7 @@ namespace Gem.Core
                         {
                             _cacheUtils.AddMessage(s.Result, item.Item1,
                          itemMessage);
-                            sentIds.Add(s.Result);
+                            AddSentId(s.Result);
                         });
                     }
                 }
@@ -214,8 +217,8 @@ namespace Gem.Core
 
         /// <summary>
         /// Dispatches on the stanza type string. Live messages and history messages are stored the
-        /// same way. Exceptions are swallowed so that one bad stanza cannot break the receive
-        /// event.
+        /// same way. Exceptions are written to the console and go no further, so that one bad
+        /// stanza cannot break the receive event.
         /// </summary>
         public void MessageReceiveChanged(object sender, ReceiveMesageEventArgs data)
         {
@@ -291,7 +294,7 @@ namespace Gem.Core
                     // Skips messages this client sent or already has a report for. Without this
                     // check, echoed group messages would be stored twice. History replays are not
                     // filtered this way.
-                    if (!sentIds.Contains(data.Id) 
+                    if (!CheckSentId(data.Id) 
                         && !_cacheUtils.CheckMessageReportExistingInList(data.Id))
                     {
                         var owner = data.Owner;
@@ -360,8 +363,9 @@ namespace Gem.Core
                     this.RefreshChatHistoryListUI();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Console.WriteLine(ex);
             }
         }
 
@@ -428,8 +432,8 @@ namespace Gem.Core
 
         /// <summary>
         /// When refresh is true, the server group list is joined and re-cached. Otherwise the
-        /// cached dictionary, which maps each chat id to the date to rejoin from, is rejoined as
-        /// is.
+        /// cached dictionary, which maps each chat id to its last-message time, is rejoined from
+        /// those times.
         /// </summary>
         public void RefreshAndReconnectGC(bool refresh)
         {
@@ -474,7 +478,10 @@ namespace Gem.Core
             {
                 foreach (var item in dict)
                 {
-                    _jabberWrapper.ConnectToChat(item.Key, _cacheUtils.UserName, item.Value);
+                    // The cached time is shifted as in the refresh branch above; an unknown one
+                    // is passed on as it is.
+                    var date = item.Value == DateTime.MinValue ? item.Value : item.Value.AddHours(-this._textAndDateUtils.GetGMT()).AddSeconds(10);
+                    _jabberWrapper.ConnectToChat(item.Key, _cacheUtils.UserName, date);
                 }                
             }
         }

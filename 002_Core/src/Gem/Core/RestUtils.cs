@@ -163,7 +163,7 @@ namespace Gem.Core
             var res = RestApiHelper.Instance.UploadPicture(phone, image, token);
             // The out URLs are filled only on success and otherwise stay null; an expired token
             // still returns false after Exit.
-            if (res.isSuccess)
+            if (res != null && res.isSuccess)
             {
                 smallUrl = res.data.smallPictureUrl;
                 bigUrl = res.data.bigPictureUrl;
@@ -273,6 +273,9 @@ namespace Gem.Core
             {
                 _cacheUtils.AddToProfileRequestList(phone);
                 var res = RestApiHelper.Instance.GetProfile(phone, token);
+                // The phone leaves the request list once the fetch is done, whatever the answer,
+                // so a later call asks again.
+                _cacheUtils.RemoveFromProfileRequestList(phone);
                 return ProcessResponce(token, res, () =>
                    {
                        var profile = new Gem.SQLite.BL.Contact()
@@ -284,10 +287,6 @@ namespace Gem.Core
                            LargePhotoUrl = res.data.bigavatarurl
                        };
                        _cacheUtils.InsertOrUpdateGemListItem(profile);
-                       // The phone is removed from the request list only on success. After a null,
-                       // failed or expired response it stays listed, and later calls for that
-                       // phone return null without a request.
-                       _cacheUtils.RemoveFromProfileRequestList(phone);
                        return profile;
                    });
             }
@@ -301,15 +300,16 @@ namespace Gem.Core
         public int AddWifi(WifiData wifiData, string token)
         {
             var res = RestApiHelper.Instance.AddWifi(wifiData, token);
-            // Returns 0 on success. A null response or expired token also yields 0 by default, so
-            // 0 alone does not prove the Wi-Fi was added.
-            return ProcessResponce(token, res, () =>
+            // Returns 0 on success, the server's error code when it rejects the add, and -1 when
+            // there is no response.
+            var code = ProcessResponce(token, res, () =>
             {
                 if (res.isSuccess)
                     return 0;
                 // Unreachable in practice, because the callback runs only on success.
                 return res.errorMessage.code;
                 });
+            return res == null ? -1 : res.isSuccess ? code : res.errorMessage.code;
         }
 
         /// <summary>

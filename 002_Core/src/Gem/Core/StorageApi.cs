@@ -24,7 +24,7 @@ namespace Gem.Core
             // Removes all data
 
             await gemDB.ClearTable<GemContact> (CancellationToken.None);
-            await gemDB.ClearTable<GemContact> (CancellationToken.None);
+            await gemDB.ClearTable<GemContactData> (CancellationToken.None);
         }
 
         public Task RemoveAllContacts (CancellationToken ct)
