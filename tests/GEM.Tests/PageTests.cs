@@ -181,7 +181,7 @@ namespace GEM.Tests
       var page = RenderPage<Manual>();
 
       Assert.Equal("file/Manual.pdf", page.Find("embed").GetAttribute("src"));
-      Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "../../../../../001_GEMAppPages/wwwroot/file/Manual.pdf")));
+      Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "../../../../../GEM.App/wwwroot/file/Manual.pdf")));
     }
 
     [Fact]

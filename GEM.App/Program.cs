@@ -45,7 +45,7 @@ namespace GEM.App
         builder.Host.UseWindowsService();
         builder.Host.UseSerilog();
         builder.WebHost.UseStaticWebAssets();
-        builder.Services.AddRazorPages(options => options.RootDirectory = "/src");
+        builder.Services.AddRazorPages();
         builder.Services.AddServerSideBlazor();
         builder.Services.AddMudServices();
 
