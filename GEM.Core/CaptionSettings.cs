@@ -9,13 +9,9 @@ namespace GEM.Core
   {
     Disabled,
     Mpa,
-    MPA = Mpa,
     Ustv,
-    USTV = Ustv,
     CanadianEnglish,
-    CanEnglish = CanadianEnglish,
-    CanadianFrench,
-    CanFrench = CanadianFrench
+    CanadianFrench
   }
 
   /// <summary>
@@ -25,16 +21,9 @@ namespace GEM.Core
   public enum VChipFlag
   {
     V = 1 << 0,
-    VChip = V,
     S = 1 << 1,
-    STrick = S,
-    Show = S,
     L = 1 << 2,
-    LTrick = L,
-    Link = L,
-    D = 1 << 3,
-    DTrick = D,
-    Descriptor = D
+    D = 1 << 3
   }
 
   /// <summary>

@@ -8,22 +8,16 @@ namespace GEM.Core
     None,
     Bypass,
     Reencode,
-    ReEnc = Reencode,
-    ReEncode = Reencode,
     Null,
     Ready,
     Insert,
     Newswire2,
-    NwSw2 = Newswire2,
     Newswire3,
-    NwSw3 = Newswire3,
     Bridge,
     Test,
     /// <summary>
     /// Bypassed by the GPI bypass input (annunciator byte 10).
     /// </summary>
-    GpiBypass,
-    GPIBypass = GpiBypass,
-    RemoteBypass = GpiBypass
+    GpiBypass
   }
 }

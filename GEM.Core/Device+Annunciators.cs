@@ -187,9 +187,9 @@ namespace GEM.Core
     private CurrentFieldMode CurrentEncodeFieldMode(bool E2, byte Fld, byte currentMode, byte currentPort, byte isInvalid)
     {
       if (E1Bypass && !E2)
-        return CurrentFieldMode.RemoteBypass;
+        return CurrentFieldMode.GpiBypass;
       if (E2Bypass && E2)
-        return CurrentFieldMode.RemoteBypass;
+        return CurrentFieldMode.GpiBypass;
       if (E1Test && !E2)
         return CurrentFieldMode.Test;
       if (E2Test && E2)
@@ -211,7 +211,7 @@ namespace GEM.Core
             case 3: // test
               return CurrentFieldMode.Test;
             case 4: // bypass
-              return CurrentFieldMode.RemoteBypass;
+              return CurrentFieldMode.GpiBypass;
             default:
               return CurrentFieldMode.None;
           }

@@ -6,12 +6,9 @@ namespace GEM.Core
   /// </summary>
   public enum EncoderPort
   {
-    USB1,
-    Port1 = USB1,
-    USB2,
-    Port2 = USB2,
-    Serial1,
-    Port3 = Serial1,
+    Port1,
+    Port2,
+    Port3,
     None
   }
 

@@ -6,13 +6,9 @@ namespace GEM.Core
   public enum LiftLines
   {
     LowerTwo,
-    Lower2Lines = LowerTwo,
     LowerThree,
-    Lower3Lines = LowerThree,
     LowerFour,
-    Lower4Lines = LowerFour,
-    AllToTop,
-    Top4Lines = AllToTop
+    AllToTop
   }
 
   public enum BypassSetting

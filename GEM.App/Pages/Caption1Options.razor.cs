@@ -25,13 +25,13 @@ namespace GEM.App.Pages
 
         private Device Device { get; set; } = default!;
 
-        private bool VFlagUnavailable => !Device.E1AvailableVChipFlags.HasFlag(VChipFlag.VChip);
+        private bool VFlagUnavailable => !Device.E1AvailableVChipFlags.HasFlag(VChipFlag.V);
 
-        private bool SFlagUnavailable => !Device.E1AvailableVChipFlags.HasFlag(VChipFlag.STrick);
+        private bool SFlagUnavailable => !Device.E1AvailableVChipFlags.HasFlag(VChipFlag.S);
 
-        private bool LFlagUnavailable => !Device.E1AvailableVChipFlags.HasFlag(VChipFlag.LTrick);
+        private bool LFlagUnavailable => !Device.E1AvailableVChipFlags.HasFlag(VChipFlag.L);
 
-        private bool DFlagUnavailable => !Device.E1AvailableVChipFlags.HasFlag(VChipFlag.DTrick);
+        private bool DFlagUnavailable => !Device.E1AvailableVChipFlags.HasFlag(VChipFlag.D);
 
         private enum State
         {
@@ -61,10 +61,10 @@ namespace GEM.App.Pages
                 return Device.E1VChipAdvisory switch
                 {
                     VChipAdvisory.Disabled => "Disabled",
-                    VChipAdvisory.MPA => "M.P.A.",
-                    VChipAdvisory.USTV => "U.S. TV",
-                    VChipAdvisory.CanEnglish => "Can English",
-                    VChipAdvisory.CanFrench => "Can French",
+                    VChipAdvisory.Mpa => "M.P.A.",
+                    VChipAdvisory.Ustv => "U.S. TV",
+                    VChipAdvisory.CanadianEnglish => "Can English",
+                    VChipAdvisory.CanadianFrench => "Can French",
                     _ => "Error"
                 };
             }
@@ -88,7 +88,7 @@ namespace GEM.App.Pages
                 return Device.E1VChipAdvisory switch
                 {
                     VChipAdvisory.Disabled => "None",
-                    VChipAdvisory.MPA => (byte)Device.E1VChipRating switch
+                    VChipAdvisory.Mpa => (byte)Device.E1VChipRating switch
                     {
                         0 => "NA",
                         1 => "G",
@@ -100,7 +100,7 @@ namespace GEM.App.Pages
                         7 => "NR",
                         _ => "Error"
                     },
-                    VChipAdvisory.USTV => (byte)Device.E1VChipRating switch
+                    VChipAdvisory.Ustv => (byte)Device.E1VChipRating switch
                     {
                         0 => "None",
                         1 => "TV-Y",
@@ -111,7 +111,7 @@ namespace GEM.App.Pages
                         6 => "TV-MA",
                         _ => "Error"
                     },
-                    VChipAdvisory.CanEnglish => (byte)Device.E1VChipRating switch
+                    VChipAdvisory.CanadianEnglish => (byte)Device.E1VChipRating switch
                     {
                         0 => "E",
                         1 => "C",
@@ -122,7 +122,7 @@ namespace GEM.App.Pages
                         6 => "18p",
                         _ => "Error"
                     },
-                    VChipAdvisory.CanFrench => (byte)Device.E1VChipRating switch
+                    VChipAdvisory.CanadianFrench => (byte)Device.E1VChipRating switch
                     {
                         0 => "E",
                         1 => "G",
@@ -146,17 +146,17 @@ namespace GEM.App.Pages
         {
             get
             {
-                return Device.E1VChipFlag.HasFlag(VChipFlag.VChip);
+                return Device.E1VChipFlag.HasFlag(VChipFlag.V);
             }
             set
             {
                 if (value)
                 {
-                    Device.E1VChipFlag |= VChipFlag.VChip;
+                    Device.E1VChipFlag |= VChipFlag.V;
                 }
                 else
                 {
-                    Device.E1VChipFlag &= ~VChipFlag.VChip;
+                    Device.E1VChipFlag &= ~VChipFlag.V;
                 }
             }
         }
@@ -165,17 +165,17 @@ namespace GEM.App.Pages
         {
             get
             {
-                return Device.E1VChipFlag.HasFlag(VChipFlag.STrick);
+                return Device.E1VChipFlag.HasFlag(VChipFlag.S);
             }
             set
             {
                 if (value)
                 {
-                    Device.E1VChipFlag |= VChipFlag.STrick;
+                    Device.E1VChipFlag |= VChipFlag.S;
                 }
                 else
                 {
-                    Device.E1VChipFlag &= ~VChipFlag.STrick;
+                    Device.E1VChipFlag &= ~VChipFlag.S;
                 }
             }
         }
@@ -184,17 +184,17 @@ namespace GEM.App.Pages
         {
             get
             {
-                return Device.E1VChipFlag.HasFlag(VChipFlag.LTrick);
+                return Device.E1VChipFlag.HasFlag(VChipFlag.L);
             }
             set
             {
                 if (value)
                 {
-                    Device.E1VChipFlag |= VChipFlag.LTrick;
+                    Device.E1VChipFlag |= VChipFlag.L;
                 }
                 else
                 {
-                    Device.E1VChipFlag &= ~VChipFlag.LTrick;
+                    Device.E1VChipFlag &= ~VChipFlag.L;
                 }
             }
         }
@@ -203,17 +203,17 @@ namespace GEM.App.Pages
         {
             get
             {
-                return Device.E1VChipFlag.HasFlag(VChipFlag.DTrick);
+                return Device.E1VChipFlag.HasFlag(VChipFlag.D);
             }
             set
             {
                 if (value)
                 {
-                    Device.E1VChipFlag |= VChipFlag.DTrick;
+                    Device.E1VChipFlag |= VChipFlag.D;
                 }
                 else
                 {
-                    Device.E1VChipFlag &= ~VChipFlag.DTrick;
+                    Device.E1VChipFlag &= ~VChipFlag.D;
                 }
             }
         }

@@ -36,10 +36,10 @@ namespace GEM.App.Pages
 
 
 
-        private bool VFlagUnavailable => !Device.E2AvailableVChipFlags.HasFlag(VChipFlag.VChip);
-        private bool SFlagUnavailable => !Device.E2AvailableVChipFlags.HasFlag(VChipFlag.Show);
-        private bool LFlagUnavailable => !Device.E2AvailableVChipFlags.HasFlag(VChipFlag.Link);
-        private bool DFlagUnavailable => !Device.E2AvailableVChipFlags.HasFlag(VChipFlag.Descriptor);
+        private bool VFlagUnavailable => !Device.E2AvailableVChipFlags.HasFlag(VChipFlag.V);
+        private bool SFlagUnavailable => !Device.E2AvailableVChipFlags.HasFlag(VChipFlag.S);
+        private bool LFlagUnavailable => !Device.E2AvailableVChipFlags.HasFlag(VChipFlag.L);
+        private bool DFlagUnavailable => !Device.E2AvailableVChipFlags.HasFlag(VChipFlag.D);
 
         /// <summary>
         /// Any running action disables all three settings buttons. Result states (Succeeded,
@@ -51,10 +51,10 @@ namespace GEM.App.Pages
         private string AdvisoryString => Device.E2VChipAdvisory switch
         {
             VChipAdvisory.Disabled => "Disabled",
-            VChipAdvisory.MPA => "M.P.A.",
+            VChipAdvisory.Mpa => "M.P.A.",
             VChipAdvisory.Ustv => "U.S. TV",
-            VChipAdvisory.CanEnglish => "Can English",
-            VChipAdvisory.CanFrench => "Can French",
+            VChipAdvisory.CanadianEnglish => "Can English",
+            VChipAdvisory.CanadianFrench => "Can French",
             _ => "Error",
         };
 
@@ -72,7 +72,7 @@ namespace GEM.App.Pages
         private string RatingString => Device.E2VChipAdvisory switch
         {
             VChipAdvisory.Disabled => "None",
-            VChipAdvisory.MPA => (byte)Device.E2VChipRating switch
+            VChipAdvisory.Mpa => (byte)Device.E2VChipRating switch
             {
                 0 => "NA",
                 1 => "G",
@@ -95,7 +95,7 @@ namespace GEM.App.Pages
                 6 => "TV-MA",
                 _ => "Error",
             },
-            VChipAdvisory.CanEnglish => (byte)Device.E2VChipRating switch
+            VChipAdvisory.CanadianEnglish => (byte)Device.E2VChipRating switch
             {
                 0 => "E",
                 1 => "C",
@@ -106,7 +106,7 @@ namespace GEM.App.Pages
                 6 => "18p",
                 _ => "Error",
             },
-            VChipAdvisory.CanFrench => (byte)Device.E2VChipRating switch
+            VChipAdvisory.CanadianFrench => (byte)Device.E2VChipRating switch
             {
                 0 => "E",
                 1 => "G",
@@ -129,64 +129,64 @@ namespace GEM.App.Pages
 
         private bool VFlag
         {
-            get => Device.E2VChipFlag.HasFlag(VChipFlag.VChip);
+            get => Device.E2VChipFlag.HasFlag(VChipFlag.V);
             set
             {
                 if (value)
                 {
-                    Device.E2VChipFlag |= VChipFlag.VChip;
+                    Device.E2VChipFlag |= VChipFlag.V;
                 }
                 else
                 {
-                    Device.E2VChipFlag &= ~VChipFlag.VChip;
+                    Device.E2VChipFlag &= ~VChipFlag.V;
                 }
             }
         }
 
         private bool SFlag
         {
-            get => Device.E2VChipFlag.HasFlag(VChipFlag.Show);
+            get => Device.E2VChipFlag.HasFlag(VChipFlag.S);
             set
             {
                 if (value)
                 {
-                    Device.E2VChipFlag |= VChipFlag.Show;
+                    Device.E2VChipFlag |= VChipFlag.S;
                 }
                 else
                 {
-                    Device.E2VChipFlag &= ~VChipFlag.Show;
+                    Device.E2VChipFlag &= ~VChipFlag.S;
                 }
             }
         }
 
         private bool LFlag
         {
-            get => Device.E2VChipFlag.HasFlag(VChipFlag.Link);
+            get => Device.E2VChipFlag.HasFlag(VChipFlag.L);
             set
             {
                 if (value)
                 {
-                    Device.E2VChipFlag |= VChipFlag.Link;
+                    Device.E2VChipFlag |= VChipFlag.L;
                 }
                 else
                 {
-                    Device.E2VChipFlag &= ~VChipFlag.Link;
+                    Device.E2VChipFlag &= ~VChipFlag.L;
                 }
             }
         }
 
         private bool DFlag
         {
-            get => Device.E2VChipFlag.HasFlag(VChipFlag.Descriptor);
+            get => Device.E2VChipFlag.HasFlag(VChipFlag.D);
             set
             {
                 if (value)
                 {
-                    Device.E2VChipFlag |= VChipFlag.Descriptor;
+                    Device.E2VChipFlag |= VChipFlag.D;
                 }
                 else
                 {
-                    Device.E2VChipFlag &= ~VChipFlag.Descriptor;
+                    Device.E2VChipFlag &= ~VChipFlag.D;
                 }
             }
         }

@@ -486,7 +486,7 @@ namespace GEM.App.Pages
                 case CurrentFieldMode.Bypass:
                     return "Bypass";
 
-                case CurrentFieldMode.ReEncode:
+                case CurrentFieldMode.Reencode:
                     return "Re-encode";
 
                 case CurrentFieldMode.Null:
@@ -510,7 +510,7 @@ namespace GEM.App.Pages
                 case CurrentFieldMode.Test:
                     return "Test";
 
-                case CurrentFieldMode.GPIBypass:
+                case CurrentFieldMode.GpiBypass:
                     return "GPI bypass";
             }
             // Enum values without a label are shown with their raw name instead of throwing, so
@@ -555,16 +555,16 @@ namespace GEM.App.Pages
             {
                 switch (lift)
                 {
-                    case LiftLines.Lower2Lines:
+                    case LiftLines.LowerTwo:
                         return "Lower 2 Lines";
 
-                    case LiftLines.Lower3Lines:
+                    case LiftLines.LowerThree:
                         return "Lower 3 Lines";
 
-                    case LiftLines.Lower4Lines:
+                    case LiftLines.LowerFour:
                         return "Lower 4 Lines";
 
-                    case LiftLines.Top4Lines:
+                    case LiftLines.AllToTop:
                         return "to Top 4 Lines";
                 }
                 return $"UNTRANSLATED {lift}";

@@ -79,21 +79,21 @@ namespace GEM.App.Shared
             {
                 switch (Device.Mode)
                 {
-                    case DeviceMode.Search:
+                    case DeviceMode.Disconnected:
                         return "Searching for device";
 
-                    case DeviceMode.InAppRequest:
-                    case DeviceMode.Update:
-                    case DeviceMode.Verify:
+                    case DeviceMode.FinalizingUpdate:
+                    case DeviceMode.UpdatingApp:
+                    case DeviceMode.UpdatingFpga:
                         return "Device is applying a firmware update";
 
-                    case DeviceMode.Boot:
+                    case DeviceMode.ConnectingToBootloader:
                         return "Device is entering the bootloader";
 
                     case DeviceMode.Bootloader:
                         return "Device is in the bootloader";
 
-                    case DeviceMode.Start:
+                    case DeviceMode.ConnectingToApp:
                         return "Device is starting up";
 
                     // Modes with no text of their own still show something, as a question mark
