@@ -184,15 +184,15 @@ namespace GEM.Core
     /// Remote bypass, then test, take priority over the per-field mode bits for the selected
     /// encoder.
     /// </summary>
-    private CurrentFieldMode CurrentEncodeFieldMode(bool E2, byte Fld, byte currentMode, byte currentPort, byte isInvalid)
+    private CurrentFieldMode CurrentEncodeFieldMode(bool e2, byte field, byte currentMode, byte currentPort, byte isInvalid)
     {
-      if (E1Bypass && !E2)
+      if (E1Bypass && !e2)
         return CurrentFieldMode.GpiBypass;
-      if (E2Bypass && E2)
+      if (E2Bypass && e2)
         return CurrentFieldMode.GpiBypass;
-      if (E1Test && !E2)
+      if (E1Test && !e2)
         return CurrentFieldMode.Test;
-      if (E2Test && E2)
+      if (E2Test && e2)
         return CurrentFieldMode.Test;
 
       switch (currentPort)
@@ -225,13 +225,13 @@ namespace GEM.Core
             // Mode 4 reports Reencode whenever the matching re-encode annunciator bit is set for
             // this encoder and field.
             case 4: // not bypass or test, must be insert
-              if (Fld == 0 && E1F1Re && !E2)
+              if (field == 0 && E1F1Re && !e2)
                 return CurrentFieldMode.Reencode;
-              if (Fld == 0 && E2F1Re && E2)
+              if (field == 0 && E2F1Re && e2)
                 return CurrentFieldMode.Reencode;
-              if (Fld == 1 && E1F2Re && !E2)
+              if (field == 1 && E1F2Re && !e2)
                 return CurrentFieldMode.Reencode;
-              if (Fld == 1 && E2F2Re && E2)
+              if (field == 1 && E2F2Re && e2)
                 return CurrentFieldMode.Reencode;
               return CurrentFieldMode.Insert;
             case 0: // passthrough
@@ -866,7 +866,7 @@ namespace GEM.Core
     /// Serial port 1 baud rate; one of <see cref="BaudRate"/>
     /// </summary>
     [NotifyOnDefaultsChanged(50)]
-    public BaudRate Serial1Buad
+    public BaudRate Serial1Baud
     {
       get => (BaudRate)Defaults[50];
       set => Defaults[50] = (byte)value;
@@ -876,7 +876,7 @@ namespace GEM.Core
     /// Serial port 2 baud rate; one of <see cref="BaudRate"/>
     /// </summary>
     [NotifyOnDefaultsChanged(51)]
-    public BaudRate Serial2Buad
+    public BaudRate Serial2Baud
     {
       get => (BaudRate)Defaults[51];
       set => Defaults[51] = (byte)value;

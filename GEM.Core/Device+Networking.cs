@@ -224,7 +224,7 @@ namespace GEM.Core
     }
 
     /// <summary>
-    /// When enabled, use DHCP to acquire IP (see <see cref="AquireNetworkAsync"/>).
+    /// When enabled, use DHCP to acquire IP (see <see cref="AcquireNetworkAsync"/>).
     /// </summary>
     [NotifyOnNetworkingChanged(19)]
     public bool DHCPen
@@ -249,7 +249,7 @@ namespace GEM.Core
     /// storage. Does not instruct the device to activate them.
     /// </summary>
     /// <param name="cancellationToken">Used to cancel the operation; optional</param>
-    public async Task AquireNetworkAsync(CancellationToken cancellationToken)
+    public async Task AcquireNetworkAsync(CancellationToken cancellationToken)
     {
       var completionSource = new TaskCompletionSource();
       // Registered before subscribing; both are released in finally even when the send throws.

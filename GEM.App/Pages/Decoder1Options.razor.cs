@@ -200,12 +200,12 @@ namespace GEM.App.Pages
         }
         /// <summary>
         /// A recovery port number picks which of the decoder's three port settings to describe. For
-        /// example, with RecPrt 1 and E1Port2 set to 2, the text is "Serial 1". Every value from 2
+        /// example, with Port 1 and E1Port2 set to 2, the text is "Serial 1". Every value from 2
         /// upward reads E1Port3.
         /// </summary>
-        private String RecoveryUART(Byte RecPrt)
+        private String RecoveryUART(Byte Port)
         {
-            string RecoveryUART = RecPrt switch
+            string RecoveryUART = Port switch
             {
                 0 => UARTString((byte)Device.E1Port1),
                 1 => UARTString((byte)Device.E1Port2),

@@ -220,10 +220,10 @@ public class Decoder2Options : ComponentBase, IDisposable {
         return s;
     }
 
-    private string RecoveryUART(byte RecPrt) {
+    private string RecoveryUART(byte Port) {
         string s;
 
-        switch(RecPrt) {
+        switch(Port) {
 
             case (byte)Core.RecoveryPort.Port1:
                 s = UARTString((byte)Device.E2Port1);

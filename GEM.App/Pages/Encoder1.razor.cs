@@ -61,11 +61,11 @@ namespace GEM.App.Pages
                 _ => "Newswire 3",
             };
         }
-        private string FieldUART(byte FldPrt)
+        private string FieldUART(byte FieldPort)
         {
             // Values 0 to 2 select one of the three encoder UART slots, whose own setting is then
             // named; 3 is "None" and anything higher is "Unknown".
-            return FldPrt switch
+            return FieldPort switch
             {
                 0 => UARTString((byte)Device.E1Port1),
                 1 => UARTString((byte)Device.E1Port2),
@@ -86,12 +86,12 @@ namespace GEM.App.Pages
                 {
                     // The device call is cancelled after 100 milliseconds, so a slow device leaves
                     // the switch unchanged rather than blocking the circuit.
-                    using var CancellationTokenSource = new CancellationTokenSource(100);
-                    await Device.SetCaption1TestEnabledAsync(value, CancellationTokenSource.Token);
+                    using var Cts = new CancellationTokenSource(100);
+                    await Device.SetCaption1TestEnabledAsync(value, Cts.Token);
                 }
-                catch (Exception Exception)
+                catch (Exception Ex)
                 {
-                    Log.Error(Exception, "Exception from SetCaptionTestEnabledAsync({Enabled})", value);
+                    Log.Error(Ex, "Exception from SetCaptionTestEnabledAsync({Enabled})", value);
                 }
             });
         }

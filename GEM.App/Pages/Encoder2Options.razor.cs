@@ -64,11 +64,11 @@ public partial class Encoder2Options : ComponentBase, IDisposable
         };
     }
 
-    private string FieldUART(byte FldPrt)
+    private string FieldUART(byte FieldPort)
     {
-        // FldPrt is a field's port value: 0 to 2 map to the device's three port slots, 3 is no
+        // FieldPort is a field's port value: 0 to 2 map to the device's three port slots, 3 is no
         // port, and anything else shows "Unknown".
-        return FldPrt switch
+        return FieldPort switch
         {
             0 => UARTString((byte)Device.E2Port1),
             1 => UARTString((byte)Device.E2Port2),

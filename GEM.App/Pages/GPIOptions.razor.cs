@@ -50,7 +50,7 @@ namespace GEM.App.Pages
         /// Index 0..2 picks one of the encoder's three configured ports and names its UART; 3 means
         /// no port. For example, with E1GPIPort = 1 and E1Port2 = 2, this shows "Serial 1".
         /// </summary>
-        private string E1FieldUART(byte FldPrt) => FldPrt switch
+        private string E1FieldUART(byte FieldPort) => FieldPort switch
         {
             0 => UARTString((byte)Device.E1Port1),
             1 => UARTString((byte)Device.E1Port2),
@@ -59,7 +59,7 @@ namespace GEM.App.Pages
             _ => "Unknown",
         };
 
-        private string E2FieldUART(byte FldPrt) => FldPrt switch
+        private string E2FieldUART(byte FieldPort) => FieldPort switch
         {
             0 => UARTString((byte)Device.E2Port1),
             1 => UARTString((byte)Device.E2Port2),

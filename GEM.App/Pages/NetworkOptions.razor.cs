@@ -28,7 +28,7 @@ public partial class NetworkOptions : ComponentBase, IDisposable
     private string MacAddress => $"{Device.MAC1:X2}:{Device.MAC2:X2}:{Device.MAC3:X2}:{Device.MAC4:X2}:{Device.MAC5:X2}:{Device.MAC6:X2}";
 
     private Task Acquire() =>
-        DeviceAction.RunAsync(Device.AquireNetworkAsync, TimeSpan.FromSeconds(1), state => Show(() => AcquireState = state));
+        DeviceAction.RunAsync(Device.AcquireNetworkAsync, TimeSpan.FromSeconds(1), state => Show(() => AcquireState = state));
 
     private Task Apply() =>
         DeviceAction.RunAsync(Device.ApplyNetworkAsync, TimeSpan.FromSeconds(1), state => Show(() => ApplyState = state));
