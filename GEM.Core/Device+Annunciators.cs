@@ -127,13 +127,13 @@ namespace GEM.Core
     /// Bits 3–5 of the field byte, so 0x2A (binary 00101010) gives port 5.
     /// </summary>
     [NotifyOnAnnunciatorsChanged(5, 10)]
-    public EncoderUART CurrentE1F1Port => (EncoderUART)(byte)(Annunciators[5] >> 3 & 1 << 0 | Annunciators[5] >> 3 & 1 << 1 | Annunciators[5] >> 3 & 1 << 2);
+    public EncoderUART CurrentE1F1Port => (EncoderUART)((Annunciators[5] >> 3) & (1 << 0 | 1 << 1 | 1 << 2));
 
     [NotifyOnAnnunciatorsChanged(2, 6, 10)]
     public CurrentFieldMode CurrentE1F2Mode => CurrentEncodeFieldMode(false, 1, (byte)(Annunciators[6] & (1 << 0 | 1 << 1 | 1 << 2)), (byte)((Annunciators[6] >> 3) & (1 << 0 | 1 << 1 | 1 << 2)), (byte)((Annunciators[6] >> 6) & (1 << 0)));
 
     [NotifyOnAnnunciatorsChanged(6, 10)]
-    public EncoderUART CurrentE1F2Port => (EncoderUART)(byte)(Annunciators[6] >> 3 & 1 << 0 | Annunciators[6] >> 3 & 1 << 1 | Annunciators[6] >> 3 & 1 << 2);
+    public EncoderUART CurrentE1F2Port => (EncoderUART)((Annunciators[6] >> 3) & (1 << 0 | 1 << 1 | 1 << 2));
 
     [NotifyOnAnnunciatorsChanged(7)]
     public VideoStandards E2Standard => (VideoStandards)((Annunciators[7] & (1 << 5 | 1 << 6)) >> 5);
@@ -148,13 +148,13 @@ namespace GEM.Core
     public CurrentFieldMode CurrentE2F1Mode => CurrentEncodeFieldMode(true, 0, (byte)(Annunciators[8] & (1 << 0 | 1 << 1 | 1 << 2)), (byte)((Annunciators[8] >> 3) & (1 << 0 | 1 << 1 | 1 << 2)), (byte)((Annunciators[8] >> 6) & (1 << 0)));
 
     [NotifyOnAnnunciatorsChanged(8, 10)]
-    public EncoderUART CurrentE2F1Port => (EncoderUART)(byte)(Annunciators[8] >> 3 & 1 << 0 | Annunciators[8] >> 3 & 1 << 1 | Annunciators[8] >> 3 & 1 << 2);
+    public EncoderUART CurrentE2F1Port => (EncoderUART)((Annunciators[8] >> 3) & (1 << 0 | 1 << 1 | 1 << 2));
 
     [NotifyOnAnnunciatorsChanged(3, 9, 10)]
     public CurrentFieldMode CurrentE2F2Mode => CurrentEncodeFieldMode(true, 1, (byte)(Annunciators[9] & (1 << 0 | 1 << 1 | 1 << 2)), (byte)((Annunciators[9] >> 3) & (1 << 0 | 1 << 1 | 1 << 2)), (byte)((Annunciators[9] >> 6) & (1 << 0)));
 
     [NotifyOnAnnunciatorsChanged(9, 10)]
-    public EncoderUART CurrentE2F2Port => (EncoderUART)(byte)(Annunciators[9] >> 3 & 1 << 0 | Annunciators[9] >> 3 & 1 << 1 | Annunciators[9] >> 3 & 1 << 2);
+    public EncoderUART CurrentE2F2Port => (EncoderUART)((Annunciators[9] >> 3) & (1 << 0 | 1 << 1 | 1 << 2));
 
     [NotifyOnAnnunciatorsChanged(10)]
     public bool E1Lift => (Annunciators[10] & (1 << 0)) > 0;
@@ -454,7 +454,7 @@ namespace GEM.Core
 
           // Changing the advisory resets the rating to 0 and keeps only the flags allowed by the
           // new advisory's rating 0.
-          Defaults.Set(12, new byte[] { (byte)value, 0, (byte)(((byte)E1VChipFlag) & ((byte)availableFlags)) });
+          Defaults.Set(12, new byte[] { (byte)value, 0, (byte)(E1VChipFlag & availableFlags) });
         }
       }
     }
@@ -472,7 +472,7 @@ namespace GEM.Core
         {
           var availableFlags = AvailableVChipFlagsForRating(E1VChipAdvisory, value);
 
-          Defaults.Set(13, new byte[] { (byte)value, (byte)(((byte)E1VChipFlag) & ((byte)availableFlags)) });
+          Defaults.Set(13, new byte[] { (byte)value, (byte)(E1VChipFlag & availableFlags) });
         }
       }
     }
@@ -486,7 +486,7 @@ namespace GEM.Core
     {
       get => (VChipFlag)Defaults[14];
       // Flags not allowed by the current advisory and rating are dropped before storing.
-      set => Defaults[14] = (byte)((byte)value & (byte)E1AvailableVChipFlags);
+      set => Defaults[14] = (byte)(value & E1AvailableVChipFlags);
     }
 
     /// <summary>
@@ -1082,7 +1082,7 @@ namespace GEM.Core
         {
           var availableFlags = AvailableVChipFlagsForRating(value, 0);
 
-          OnE2Default3Set(76, (byte)value, 0, (byte)(((byte)E2VChipFlag) & ((byte)availableFlags)));
+          OnE2DefaultsSet(76, (byte)value, 0, (byte)(E2VChipFlag & availableFlags));
         }
       }
     }
@@ -1100,7 +1100,7 @@ namespace GEM.Core
         {
           var availableFlags = AvailableVChipFlagsForRating(E2VChipAdvisory, value);
 
-          OnE2DefaultsSet(77, (byte)value, (byte)(((byte)E2VChipFlag) & ((byte)availableFlags)));
+          OnE2DefaultsSet(77, (byte)value, (byte)(E2VChipFlag & availableFlags));
         }
       }
     }
@@ -1113,7 +1113,7 @@ namespace GEM.Core
     public VChipFlag E2VChipFlag
     {
       get => (VChipFlag)Defaults[78];
-      set => OnE2DefaultSet(78, (byte)((byte)value & (byte)E2AvailableVChipFlags));
+      set => OnE2DefaultSet(78, (byte)(value & E2AvailableVChipFlags));
     }
 
     /// <summary>
@@ -1465,7 +1465,7 @@ namespace GEM.Core
     private static readonly string[] canadianEnglishRatingNames = { "E", "C", "C8p", "G", "PG", "14p", "18p" };
     private static readonly string[] canadianFrenchRatingNames = { "E", "G", "8ans", "13ans", "16ans", "18ans" };
 
-    private static System.Collections.Generic.IList<string> VChipRatingString(VChipAdvisory advisory)
+    private static IList<string> VChipRatingString(VChipAdvisory advisory)
     {
       return advisory switch
       {
@@ -1486,9 +1486,8 @@ namespace GEM.Core
 
     private static VChipFlag AvailableVChipFlagsForRating(VChipAdvisory advisory, int rating)
     {
-      // The loop runs at most once and is used as an if; only US TV ratings 2, 4, 5 and 6 allow
-      // any flags.
-      while (advisory == VChipAdvisory.Ustv)
+      // Only US TV ratings 2, 4, 5 and 6 allow any flags.
+      if (advisory == VChipAdvisory.Ustv)
       {
         switch (rating)
         {
@@ -1504,8 +1503,6 @@ namespace GEM.Core
           case 6:
             return VChipFlag.V | VChipFlag.S | VChipFlag.L;
         }
-
-        break;
       }
 
       // Every other advisory or rating allows no flags, so setting flags there clears them.

@@ -32,7 +32,7 @@ namespace GEM.Core
     /// index. Built once by reflection.
     /// </summary>
     private static readonly string[][] annunciatorsProperties =
-      Enumerable.Range(0, 11)
+      Enumerable.Range(0, Annunciators.LENGTH)
       .Select(i => typeof(Device).GetProperties()
         .Select(p => new { p, a = p.GetCustomAttribute<NotifyOnAnnunciatorsChangedAttribute>() })
         .Where(a => a.a?.Indices.Contains(i) == true)
@@ -75,7 +75,7 @@ namespace GEM.Core
     /// the receiver.
     /// </summary>
     private static readonly string[][] defaultsProperties =
-      Enumerable.Range(0, 128)
+      Enumerable.Range(0, Defaults.LENGTH)
       .Select(i => typeof(Device).GetProperties()
         .Select(p => new { p, a = p.GetCustomAttribute<NotifyOnDefaultsChangedAttribute>() })
         .Where(a => a.a?.Indices.Contains(i) == true)
@@ -119,7 +119,7 @@ namespace GEM.Core
     /// Covers Networking addresses 0 to 19.
     /// </summary>
     private static readonly string[][] networkingProperties =
-      Enumerable.Range(0, 20)
+      Enumerable.Range(0, Networking.LENGTH)
       .Select(i => typeof(Device).GetProperties()
         .Select(p => new { p, a = p.GetCustomAttribute<NotifyOnNetworkingChangedAttribute>() })
         .Where(a => a.a?.Indices.Contains(i) == true)
@@ -141,8 +141,8 @@ namespace GEM.Core
     {
       // Distinct keeps a property mapped to several changed indices, such as the V-Chip trio
       // 12–14, from being notified more than once.
-      foreach (var name in indices.Cast<int>()
-        .SelectMany(i => propertiesMap[i].Cast<string>()).Distinct())
+      foreach (var name in indices
+        .SelectMany(i => propertiesMap[i]).Distinct())
       {
         OnPropertyChanged(name);
       }
@@ -181,7 +181,7 @@ namespace GEM.Core
 
           // The data ID is a 16-bit little-endian value in bytes 1 and 2; for example, bytes 0x05
           // 0x01 give ID 0x0105.
-          var dataId = (DataId)(frame[1] | ((int)frame[2] << 8));
+          var dataId = (DataId)(frame[1] | (frame[2] << 8));
           var data = frame[3..];
 
           switch (dataId)
@@ -223,7 +223,7 @@ namespace GEM.Core
 
             // Each of the 128 IDs from Defaults upward addresses a byte offset within the Defaults
             // block.
-            case >= DataId.Defaults and < DataId.Defaults + 128:
+            case >= DataId.Defaults and < DataId.Defaults + Defaults.LENGTH:
               resetDefaultsReceived = true;
               {
                 var address = (int)dataId - (int)DataId.Defaults;
@@ -289,10 +289,7 @@ namespace GEM.Core
     {
       try
       {
-        var setData = new byte[1];
-
-        setData[0] = data;
-        await RunningDevicePort.SendSetDefaultsAsync(index, setData, managementPortCTS.Token);
+        await RunningDevicePort.SendSetDefaultsAsync(index, new byte[] { data }, managementPortCTS.Token);
         await RunningDevicePort.SendGetDefaultsAsync(managementPortCTS.Token);
       }
       catch (Exception ex)
@@ -305,11 +302,7 @@ namespace GEM.Core
     {
       try
       {
-        var setData = new byte[2];
-
-        setData[0] = data1;
-        setData[1] = data2;
-        await RunningDevicePort.SendSetDefaultsAsync(index, setData, managementPortCTS.Token);
+        await RunningDevicePort.SendSetDefaultsAsync(index, new byte[] { data1, data2 }, managementPortCTS.Token);
         await RunningDevicePort.SendGetDefaultsAsync(managementPortCTS.Token);
       }
       catch (Exception ex)
@@ -318,16 +311,11 @@ namespace GEM.Core
       }
     }
 
-    private async void OnE2Default3Set(byte index, byte data1, byte data2, byte data3)
+    private async void OnE2DefaultsSet(byte index, byte data1, byte data2, byte data3)
     {
       try
       {
-        var setData = new byte[3];
-
-        setData[0] = data1;
-        setData[1] = data2;
-        setData[2] = data3;
-        await RunningDevicePort.SendSetDefaultsAsync(index, setData, managementPortCTS.Token);
+        await RunningDevicePort.SendSetDefaultsAsync(index, new byte[] { data1, data2, data3 }, managementPortCTS.Token);
         await RunningDevicePort.SendGetDefaultsAsync(managementPortCTS.Token);
       }
       catch (Exception ex)

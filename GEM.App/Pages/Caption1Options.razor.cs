@@ -308,14 +308,13 @@ namespace GEM.App.Pages
             var ntsc = line + 12;
             var pal = line + 8;
             var hd = line + 9;
-            var s = VideoFormat switch
+            return VideoFormat switch
             {
                 VideoFormats.NTSC => $"NTSC line {ntsc}",
                 VideoFormats.PAL => $"PAL line {pal}",
-                _ when ((int)VideoFormat >= 3) && ((int)VideoFormat <= 26) => $"HD line {hd}",
+                >= VideoFormats._720p60 and <= VideoFormats._2160pSF30 => $"HD line {hd}",
                 _ => $"VANC line {line + 1} (NTSC {ntsc}, PAL {pal}, HD {hd})"
             };
-            return s;
         }
 
         private void SetCDPline(int Line)

@@ -1,5 +1,3 @@
-#pragma warning disable CS0108
-
 using System;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -169,9 +167,9 @@ namespace GEM.App.Pages
         /// Any value above 4 falls through to "Normal Init", so the default arm also covers every
         /// out-of-range byte.
         /// </summary>
-        private String ModeString(Byte Mode)
+        private string ModeString(byte Mode)
         {
-            string ModeString = Mode switch
+            return Mode switch
             {
                 0 => "Off",
                 1 => "Normal",
@@ -180,14 +178,13 @@ namespace GEM.App.Pages
                 4 => "Alternate",
                 _ => "Normal Init"
             };
-            return ModeString;
         }
         /// <summary>
         /// Any value above 4 shows as "Ethernet 2".
         /// </summary>
-        private String UARTString(Byte UART)
+        private string UARTString(byte UART)
         {
-            string UARTString = UART switch
+            return UART switch
             {
                 0 => "USB 1",
                 1 => "USB 2",
@@ -196,28 +193,26 @@ namespace GEM.App.Pages
                 4 => "Ethernet 1",
                 _ => "Ethernet 2"
             };
-            return UARTString;
         }
         /// <summary>
         /// A recovery port number picks which of the decoder's three port settings to describe. For
         /// example, with Port 1 and E1Port2 set to 2, the text is "Serial 1". Every value from 2
         /// upward reads E1Port3.
         /// </summary>
-        private String RecoveryUART(Byte Port)
+        private string RecoveryUART(byte Port)
         {
-            string RecoveryUART = Port switch
+            return Port switch
             {
                 0 => UARTString((byte)Device.E1Port1),
                 1 => UARTString((byte)Device.E1Port2),
                 _ => UARTString((byte)Device.E1Port3)
             };
-            return RecoveryUART;
         }
-        private void SetRecoveryMode(Byte Mode)
+        private void SetRecoveryMode(byte Mode)
         {
             Device.E1RecoveryMode = (RecoveryMode)Mode;
         }
-        private void SetRecoveryPort(Byte Port)
+        private void SetRecoveryPort(byte Port)
         {
             Device.E1RecoveryPort = (RecoveryPort)Port;
         }

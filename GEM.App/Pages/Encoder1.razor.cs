@@ -146,13 +146,13 @@ namespace GEM.App.Pages
                 AddItem(grid, 8, "6. Active Caption Timer", null, item =>
                 {
                     item.OpenElement(0, "div");
-                    // E1InCaption 1 hides the "Unavailable" text and 0 hides the numeric field;
+                    // Yield hides the "Unavailable" text and Pass hides the numeric field;
                     // any other value shows both.
-                    item.AddAttribute(1, "class", (byte)Device.E1InCaption == 1 ? "d-none" : "prop-title-d");
+                    item.AddAttribute(1, "class", Device.E1InCaption == IncomingCaption.Yield ? "d-none" : "prop-title-d");
                     item.AddContent(2, "Unavailable");
                     item.CloseElement();
                     item.OpenComponent<MudNumericField<int>>(3);
-                    item.AddAttribute(4, "Class", (byte)Device.E1InCaption == 0 ? "d-none" : "mr-4");
+                    item.AddAttribute(4, "Class", Device.E1InCaption == IncomingCaption.Pass ? "d-none" : "mr-4");
                     item.AddAttribute(5, "Label", "Seconds");
                     item.AddAttribute(6, "Variant", Variant.Outlined);
                     item.AddAttribute(7, "Style", "width:9.5em");

@@ -548,10 +548,9 @@ namespace GEM.App.Pages
 
         private string LiftString(LiftLines lift)
         {
-            // This while never loops: every path returns on the first pass, so it acts as an if.
             // Lift line text is only shown in ProgressiveCadence mode. In every other mode it is
             // an empty string, leaving just " Lift ".
-            while (Device.Mode == DeviceMode.ProgressiveCadence)
+            if (Device.Mode == DeviceMode.ProgressiveCadence)
             {
                 switch (lift)
                 {
