@@ -15,7 +15,7 @@ namespace Gem.Core
         public const string composing = "composing";
 		public static bool InsightsMode = true;
 		public static string ServiceBaseUrl = "http://avatarhost.example/Content/Avatars/";
-        public static string NotAuthorized = "not-authorized";
+        public static string NotAutorized = "not-authorized";
         public static string JabberPrefix = "@gemjabber";
         public static string Spam = "gemjabber";
     }

@@ -224,7 +224,7 @@ namespace Gem.Core
         {
             try
             {
-                if (data.Type == "chat")
+                if (data.Type == Constants.chat)
                 {
                     var owner = data.Owner;
                     if (string.IsNullOrEmpty(data.Owner))
@@ -234,7 +234,7 @@ namespace Gem.Core
                         owner = Constants.Spam;
                     }
 
-                    var mes1 = new Message
+                    var message = new Message
                     {
                         JabberId = data.Id,
                         Receiver = _cacheUtils.UserName,
@@ -248,18 +248,18 @@ namespace Gem.Core
                     // NotificationUtils.Instance.Sender.
                     if (NotificationUtils.Instance.Sender == data.Owner || NotificationUtils.Instance.Sender == data.GroupChat)
                     {
-                        mes1.Seen = true;
+                        message.Seen = true;
                     }
 
                     // Stanzas without text, such as receipts or chat states, still refresh the
                     // history but are not stored.
                     if (data.Text != null)
-                        _cacheUtils.InsertOrUpdateChatHistoryItem(mes1, owner, ChatType.Single);
+                        _cacheUtils.InsertOrUpdateChatHistoryItem(message, owner, ChatType.Single);
 
                     this.RefreshChatHistory();
                 }
 
-                if (data.Type == "chathistory")
+                if (data.Type == Constants.chathistory)
                 {
                     var owner = data.Owner;
 
@@ -268,7 +268,7 @@ namespace Gem.Core
                         owner = Constants.Spam;
                     }
 
-                    var mes1 = new Message
+                    var message = new Message
                     {
                         JabberId = data.Id,
                         Receiver = _cacheUtils.UserName,
@@ -280,16 +280,16 @@ namespace Gem.Core
 
                     if (NotificationUtils.Instance.Sender == data.Owner || NotificationUtils.Instance.Sender == data.GroupChat)
                     {
-                        mes1.Seen = true;
+                        message.Seen = true;
                     }
 
                     if (data.Text != null)
-                        _cacheUtils.InsertOrUpdateChatHistoryItem(mes1, owner, ChatType.Single);
+                        _cacheUtils.InsertOrUpdateChatHistoryItem(message, owner, ChatType.Single);
 
                     this.RefreshChatHistory();
                 }
 
-                if (data.Type == "groupchat")
+                if (data.Type == Constants.groupchat)
                 {
                     // Skips messages this client sent or already has a report for. Without this
                     // check, echoed group messages would be stored twice. History replays are not
@@ -303,7 +303,7 @@ namespace Gem.Core
                             owner = Constants.Spam;
                         }
 
-                        var mes1 = new Message
+                        var message = new Message
                         {
                             JabberId = data.Id,
                             Receiver = _cacheUtils.UserName,
@@ -316,17 +316,17 @@ namespace Gem.Core
                         if (NotificationUtils.Instance.Sender == data.Owner 
                             || NotificationUtils.Instance.Sender == data.GroupChat)
                         {
-                            mes1.Seen = true;
+                            message.Seen = true;
                         }
 
                         if (data.Text != null)
-                            _cacheUtils.InsertOrUpdateChatHistoryItem(mes1, data.GroupChat, ChatType.Group);
+                            _cacheUtils.InsertOrUpdateChatHistoryItem(message, data.GroupChat, ChatType.Group);
 
                         this.RefreshChatHistory();
                     }
                 }
 
-                if (data.Type == "groupchathistory")
+                if (data.Type == Constants.groupchathistory)
                 {
                     var owner = data.Owner;
 
@@ -335,7 +335,7 @@ namespace Gem.Core
                         owner = Constants.Spam;
                     }
 
-                    var mes1 = new Message
+                    var message = new Message
                     {
                         JabberId = data.Id,
                         Receiver = _cacheUtils.UserName,
@@ -347,17 +347,17 @@ namespace Gem.Core
 
                     if (NotificationUtils.Instance.Sender == data.Owner || NotificationUtils.Instance.Sender == data.GroupChat)
                     {
-                        mes1.Seen = true;
+                        message.Seen = true;
                     }
 
                     if (data.Text != null)
-                        _cacheUtils.InsertOrUpdateChatHistoryItem(mes1, data.GroupChat, ChatType.Group);
+                        _cacheUtils.InsertOrUpdateChatHistoryItem(message, data.GroupChat, ChatType.Group);
 
                     this.RefreshChatHistory();
                 }
 
                 // A subject stanza carries the group's display name in Text.
-                if (data.Type == "subject")
+                if (data.Type == Constants.subject)
                 {
                     _cacheUtils.RefreshChatName(data.GroupChat, data.Text);
                     this.RefreshChatHistoryListUI();

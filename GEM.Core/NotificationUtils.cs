@@ -12,7 +12,7 @@ namespace Gem.Core
         /// Keyed per contact; CleanNotifications throws if a subclass never assigns this
         /// dictionary.
         /// </summary>
-        public Dictionary<string, DataContainer> notifications;
+        public Dictionary<string, DataCointainer> notifications;
 
         public NotificationUtils()
         {

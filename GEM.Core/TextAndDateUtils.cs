@@ -4,7 +4,7 @@ namespace Gem.Core
 {
     public abstract class TextAndDateUtils
     {
-        public string NormalizeAvatarImageUrl(string url)
+        public string NormilezeAvatarImageUrl(string url)
         {
             // A null url still gets the base prefix, since concatenating null adds nothing. Any
             // "https" address is kept as given.

@@ -5,13 +5,13 @@ namespace Gem.Core
     /// <summary>
     /// Notification state for one contact: its notification id, message count and time.
     /// </summary>
-    public class DataContainer
+    public class DataCointainer
     {
         public DateTime Time;
         public int NotificationId;
         public int Count;
 
-        public DataContainer(int notificationId, int count, DateTime time)
+        public DataCointainer(int notificationId, int count, DateTime time)
         {
             NotificationId = notificationId;
             Time = time;
